@@ -3,17 +3,12 @@ using System;
 using System.Globalization;
 using CallaTra;
 using Microsoft.Win32;
+using static Upos.ServiceObject.CashDrawer.CashDrawerProperties;
 
 namespace Example
 {
     public static class Program
     {
-        private const int PIDX_DeviceEnabled = 3;
-        private const int PIDX_ResultCode = 6;
-        private const int PIDX_DeviceDescription = 1000002;
-        private const int PIDX_DeviceName = 1000003;
-        private const int PIDXCash_DrawerOpened = 1001;
-
         /// <summary>
         /// Arguments: VID and PID in hex, then ReadPollingRateInMilliseconds; any left out is left
         /// out of the settings too.

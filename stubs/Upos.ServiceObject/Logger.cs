@@ -6,22 +6,16 @@ namespace Upos.ServiceObject
 {
     public static class Logger
     {
-        private static readonly object Sync = new object();
-        private static bool _configured;
-
         /// <summary>
-        /// The first call configures log4net to write to the console.
+        /// Runs before the first use and configures log4net to write to the console.
         /// </summary>
+        static Logger()
+        {
+            BasicConfigurator.Configure();
+        }
+
         public static ILog Create(string name)
         {
-            lock (Sync)
-            {
-                if (!_configured)
-                {
-                    BasicConfigurator.Configure();
-                    _configured = true;
-                }
-            }
             return LogManager.GetLogger(typeof(Logger).Assembly, name);
         }
     }

@@ -3,6 +3,7 @@ using CallaTra;
 using CallaTra.Hid;
 using Microsoft.Win32;
 using Xunit;
+using static Upos.ServiceObject.CashDrawer.CashDrawerProperties;
 
 namespace CallaTra.Tests
 {
@@ -12,10 +13,6 @@ namespace CallaTra.Tests
     public class ZenteRoSOTests
     {
         private const string DeviceName = "CallaTraTestDrawer";
-        private const int DeviceEnabled = 3;
-        private const int ResultCode = 6;
-        private const int DeviceDescription = 1000002;
-        private const int DeviceNameProperty = 1000003;
 
         private static ZenteRoSO Open(object vid = null, object pid = null)
         {
@@ -31,8 +28,8 @@ namespace CallaTra.Tests
 
         private static int Enable(ZenteRoSO so, int enabled)
         {
-            so.SetPropertyNumber(DeviceEnabled, enabled);
-            return so.GetPropertyNumber(ResultCode);
+            so.SetPropertyNumber(PIDX_DeviceEnabled, enabled);
+            return so.GetPropertyNumber(PIDX_ResultCode);
         }
 
         [Fact]
@@ -41,8 +38,8 @@ namespace CallaTra.Tests
             var so = Open(0x0A1B, 0x0C2D);
 
             Assert.Equal(0, so.OpenService("CashDrawer", DeviceName, null));
-            Assert.Equal("PosDrawer", so.GetPropertyString(DeviceNameProperty));
-            Assert.Equal("M - S CashDrawer ServiceObject for CashDrawers", so.GetPropertyString(DeviceDescription));
+            Assert.Equal("PosDrawer", so.GetPropertyString(PIDX_DeviceName));
+            Assert.Equal("M - S CashDrawer ServiceObject for CashDrawers", so.GetPropertyString(PIDX_DeviceDescription));
             so.CloseService();
         }
 
@@ -64,7 +61,7 @@ namespace CallaTra.Tests
             Assert.Equal(103, Enable(so, 1));
             Assert.Equal(0, so.ClaimDevice(1000));
             Assert.Equal(0, Enable(so, 1));
-            Assert.Equal(1, so.GetPropertyNumber(DeviceEnabled));
+            Assert.Equal(1, so.GetPropertyNumber(PIDX_DeviceEnabled));
             Assert.Equal(111, so.OpenDrawer());
             Assert.Equal(0, Enable(so, 0));
             Assert.Equal(105, so.OpenDrawer());

@@ -111,10 +111,6 @@ namespace Upos.ServiceObject.CashDrawer
             var done = number != 0
                 ? _device.CanEnableDevice() && _device.EnableDevice()
                 : _device.CanDisableDevice() && _device.DisableDevice();
-            if (done)
-            {
-                _props.DeviceEnabled = number != 0;
-            }
             SetResultCode(done ? ResultCodeConstants.Success : ResultCodeConstants.Illegal);
         }
 
