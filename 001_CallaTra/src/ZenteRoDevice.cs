@@ -24,6 +24,7 @@ namespace CallaTra
         private bool _wasEnabled;
         private bool _claimed;
         private bool _opened;
+        private volatile bool _reading;
 
         public ZenteRoDevice(INamedCashDrawerProperties properties)
         {
@@ -70,8 +71,8 @@ namespace CallaTra
         {
             Log.DebugFormat("Device {0} was removed.", _hardwareId);
             // Remembers whether the drawer was enabled at removal so insertion can restore that
-            // state; a second removal while already disabled clears it.
-            _wasEnabled = _enabled;
+            // state; further removal events for the same device keep it.
+            _wasEnabled |= _enabled;
 
             _enabled = false;
             if (_wasEnabled) DisableDevice();
@@ -85,6 +86,7 @@ namespace CallaTra
             // unplugged disabled drawer disabled.
             if (_wasEnabled)
                 EnableDevice();
+            _wasEnabled = false;
         }
 
         public bool CanClaimDevice() => true;
@@ -113,6 +115,7 @@ namespace CallaTra
         {
             Log.DebugFormat("Enabling device {0}", _hardwareId);
 
+            _reading = true;
             _hidUsbReader.OpenDevice();
             _enabled = true;
             _properties.DeviceEnabled = true;
@@ -151,9 +154,10 @@ namespace CallaTra
             Log.DebugFormat("Waiting for device to close {0}", _hardwareId);
             if (_enabled)
             {
-                // Polls every 25 ms with no timeout, relying on OnDataScanned to clear
-                // DrawerOpened; returns at once if disabled.
-                while (_properties.DrawerOpened)
+                // Polls every 25 ms, relying on OnDataScanned to clear DrawerOpened; stops once
+                // no more data can come because the device was disabled or removed or reading
+                // failed, and returns at once if disabled.
+                while (_enabled && _reading && _properties.DrawerOpened)
                 {
                     System.Threading.Thread.Sleep(25);
                 }
@@ -175,9 +179,10 @@ namespace CallaTra
             _properties.DrawerOpened = (data[1] > MCF_DRAWER_OPENED);
         }
 
-        private static void hidUsbReader_ThreadExceptionEvent(object sender, Exception e)
+        private void hidUsbReader_ThreadExceptionEvent(object sender, Exception e)
         {
             Log.Error("Error reading from HID device", e);
+            _reading = false;
         }
 
         /// <summary>
