@@ -20,7 +20,6 @@ namespace Upos.ServiceObject.Base
     {
         Closed = 1,
         Idle = 2,
-        Busy = 3,
         Error = 4
     }
 }
