@@ -37,8 +37,8 @@ namespace CallaTra
         {
             // Both property strings are set before validation, so they hold these values even when
             // verification fails.
-            SetPropertyString(1000003, "PosDrawer");
-            SetPropertyString(1000002, string.Empty);
+            SetPropertyString(CashDrawerProperties.PIDX_DeviceName, "PosDrawer");
+            SetPropertyString(CashDrawerProperties.PIDX_DeviceDescription, string.Empty);
 
             if (!deviceSettings.ContainsKey("VID"))
             {
