@@ -47,28 +47,28 @@ namespace CallaTra
         {
             // The condition matches every PnP entity, so filtering by device id happens in the
             // handler rather than in the query.
-            var watcher = new WqlEventQuery
+            var insertQuery = new WqlEventQuery
             {
                 EventClassName = "__InstanceCreationEvent",
                 WithinInterval = DEFAULT_POLLING_RATE,
                 Condition = @"TargetInstance ISA 'Win32_PnPEntity'"
             };
 
-            _deviceInsertedWatcher = new ManagementEventWatcher(watcher);
+            _deviceInsertedWatcher = new ManagementEventWatcher(insertQuery);
             _deviceInsertedWatcher.EventArrived += UsbAdded;
             _deviceInsertedWatcher.Start();
         }
 
         private void InitializeDeviceRemoveWqlEvent()
         {
-            var removeWatcher = new WqlEventQuery
+            var removeQuery = new WqlEventQuery
             {
                 EventClassName = "__InstanceDeletionEvent",
                 WithinInterval = DEFAULT_POLLING_RATE,
                 Condition = @"TargetInstance ISA 'Win32_PnPEntity'"
             };
 
-            _deviceRemovedWatcher = new ManagementEventWatcher(removeWatcher);
+            _deviceRemovedWatcher = new ManagementEventWatcher(removeQuery);
             _deviceRemovedWatcher.EventArrived += UsbRemoved;
             _deviceRemovedWatcher.Start();
         }
@@ -77,10 +77,10 @@ namespace CallaTra
         {
             // Removal and insertion events both fire for every device; only ids starting with the
             // search string raise the watched event.
-            var newInstance = (string)((ManagementBaseObject)e.NewEvent["TargetInstance"]).Properties[PNP_DEVICE_ID].Value;
-            if (newInstance == null) return;
+            var deviceId = (string)((ManagementBaseObject)e.NewEvent["TargetInstance"]).Properties[PNP_DEVICE_ID].Value;
+            if (deviceId == null) return;
 
-            if (newInstance.StartsWith(_searchString))
+            if (deviceId.StartsWith(_searchString))
             {
                 WatchedDeviceInserted?.Invoke();
             }
@@ -88,12 +88,12 @@ namespace CallaTra
 
         private void UsbRemoved(object sender, EventArrivedEventArgs e)
         {
-            var newInstance = (string)((ManagementBaseObject)e.NewEvent["TargetInstance"]).Properties[PNP_DEVICE_ID].Value;
-            if (newInstance == null) return;
+            var deviceId = (string)((ManagementBaseObject)e.NewEvent["TargetInstance"]).Properties[PNP_DEVICE_ID].Value;
+            if (deviceId == null) return;
 
             // StartsWith is culture-sensitive and matches by prefix, so any interface or instance
             // of the same VID and PID counts.
-            if (newInstance.StartsWith(_searchString))
+            if (deviceId.StartsWith(_searchString))
             {
                 WatchedDeviceRemoved?.Invoke();
             }
